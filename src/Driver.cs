@@ -14,7 +14,6 @@ using Lantedor.IntrusionDetection.Gimp.v1.Client;
 using Lantedor.IntrusionExtensions.Common;
 using Lantedor.IntrusionExtensions.Common.Async;
 using Lantedor.IntrusionExtensions.ICT.Common;
-using Lantedor.IntrusionExtensions.ICT.Common.Exceptions;
 using Lantedor.IntrusionExtensions.ICT.Common.Extensions;
 using Lantedor.IntrusionExtensions.ICT.Common.Interfaces;
 using Lantedor.IntrusionExtensions.ICT.Common.Logging;

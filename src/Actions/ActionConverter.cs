@@ -15,6 +15,9 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver.Actions
     using Lantedor.Sdk.Entities;
     using Lantedor.Sdk.Intrusion.Interfaces;
 
+    using BypassInputAction = Lantedor.Sdk.Actions.BypassInputAction;
+    using UnbypassInputAction = Lantedor.Sdk.Actions.UnbypassInputAction;
+
     /// <summary>
     /// Converts an SDK action to its respective intrusion action
     /// </summary>

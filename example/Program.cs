@@ -114,7 +114,11 @@ namespace Lantedor.IntrusionExtensions.ICT.Example
 
                     var result = await driver.ExecuteAction(action);
                     // An output is set by the output manager's tick, which does not wait for the panel.
-                    await Task.Delay(200);
+                    if (action is TriggerOutputAction)
+                    {
+                        await Task.Delay(200);
+                    }
+
                     Console.WriteLine($"{result}: {panel}");
                 }
             }

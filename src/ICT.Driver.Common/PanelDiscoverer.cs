@@ -84,9 +84,12 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver.Common
                 token.ThrowIfCancellationRequested();
                 await PanelDiscovered.InvokeAsync(this, new PanelDiscoveredEventArgs(panelIds));
             }
-            catch (Exception e) when (!token.IsCancellationRequested)
+            catch (Exception e)
             {
-                m_logger.TraceWarning(e, "Failed to discover the panels");
+                if (!token.IsCancellationRequested)
+                {
+                    m_logger.TraceWarning(e, "Failed to discover the panels");
+                }
             }
         }
     }

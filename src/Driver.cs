@@ -241,9 +241,8 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             try
             {
                 await base.InitializeAsync(intrusionUnit, intrusionManager);
-                // The inner InitializeAsync catches its own exceptions, so a failure there still
-                // reaches IsInitialized = true. Only a failure in the base initialization returns
-                // false.
+                // The inner InitializeAsync logs and rethrows its exceptions, so a failure there,
+                // like one in the base initialization, returns false.
                 await InitializeAsync(m_addIntrusionUnitInfo != null);
             }
             catch (Exception exception)
@@ -433,7 +432,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             };
 
             // These updates are independent and run concurrently. If any of them fails, WhenAll
-            // throws and the exception is logged by InitializeAsync.
+            // throws and InitializeAsync fails.
             var tasks = new List<Task>
             {
                 IntrusionManager.IntrusionUnitUpdater.UpdateIpAddress(IntrusionUnit, m_addIntrusionUnitInfo.IpEndPoint.Address),
@@ -494,6 +493,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                 catch (Exception exception)
                 {
                     m_logger.TraceError(exception, $"Exception in {nameof(InitializeAsync)}()");
+                    throw;
                 }
             }
         }

@@ -129,13 +129,19 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                 // An enrollment can name a serial that the extension settings do not list. A
                 // driver is then created on demand, but UpdateConnectionInformation and Start are
                 // not called on it here.
-                if (false == m_unitDriversByAcUnitSerial.ContainsKey(enrollmentXml.AccessControlUnitSerialNumber))
+                UnitDriver unitDriver;
+                lock (m_extensionLock)
                 {
-                    m_logger.TraceWarning($"Could not find the unit matching the access control unit serial {enrollmentXml.AccessControlUnitSerialNumber} a new one will be created");
-                    m_unitDriversByAcUnitSerial.Add(enrollmentXml.AccessControlUnitSerialNumber, new UnitDriver(m_intrusionManagerWrapper, IntrusionManager.Engine, enrollmentXml.AccessControlUnitSerialNumber));
+                    if (false == m_unitDriversByAcUnitSerial.ContainsKey(enrollmentXml.AccessControlUnitSerialNumber))
+                    {
+                        m_logger.TraceWarning($"Could not find the unit matching the access control unit serial {enrollmentXml.AccessControlUnitSerialNumber} a new one will be created");
+                        m_unitDriversByAcUnitSerial.Add(enrollmentXml.AccessControlUnitSerialNumber, new UnitDriver(m_intrusionManagerWrapper, IntrusionManager.Engine, enrollmentXml.AccessControlUnitSerialNumber));
+                    }
+
+                    unitDriver = m_unitDriversByAcUnitSerial[enrollmentXml.AccessControlUnitSerialNumber];
                 }
 
-                var driver = await m_unitDriversByAcUnitSerial[enrollmentXml.AccessControlUnitSerialNumber].CreatePanelDriver(addUnitInfo);
+                var driver = await unitDriver.CreatePanelDriver(addUnitInfo);
                 return driver;
             }
             catch (Exception e)
@@ -202,20 +208,32 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             var unit = await IntrusionManager.Engine.GetEntityAsync<IntrusionUnit>(unitGuid);
             var xmlObj = UnitXml.Deserialize(unit.ExtensionXml);
             IntrusionUnitDriver driver = null;
-            if (false == m_unitDriversByAcUnitSerial.ContainsKey(xmlObj.LinkedAccessControlUnitSerialNumber))
+            UnitDriver unitDriver;
+            lock (m_extensionLock)
             {
-                m_logger.TraceDebug($"No unit driver match the {nameof(xmlObj.LinkedAccessControlUnitSerialNumber)}: {xmlObj.LinkedAccessControlUnitSerialNumber}, creating one");
-                m_unitDriversByAcUnitSerial.Add(xmlObj.LinkedAccessControlUnitSerialNumber, new UnitDriver(m_intrusionManagerWrapper, IntrusionManager.Engine, xmlObj.LinkedAccessControlUnitSerialNumber));
+                if (false == m_unitDriversByAcUnitSerial.ContainsKey(xmlObj.LinkedAccessControlUnitSerialNumber))
+                {
+                    m_logger.TraceDebug($"No unit driver match the {nameof(xmlObj.LinkedAccessControlUnitSerialNumber)}: {xmlObj.LinkedAccessControlUnitSerialNumber}, creating one");
+                    m_unitDriversByAcUnitSerial.Add(xmlObj.LinkedAccessControlUnitSerialNumber, new UnitDriver(m_intrusionManagerWrapper, IntrusionManager.Engine, xmlObj.LinkedAccessControlUnitSerialNumber));
+                }
+
+                unitDriver = m_unitDriversByAcUnitSerial[xmlObj.LinkedAccessControlUnitSerialNumber];
             }
 
             try
             {
-                driver = await m_unitDriversByAcUnitSerial[xmlObj.LinkedAccessControlUnitSerialNumber].ReCreatePanelDriver(unit.Id);
-                await driver.InitializeAsync(unitGuid, IntrusionManager);
+                driver = await unitDriver.ReCreatePanelDriver(unit.Id);
+                if (await driver.InitializeAsync(unitGuid, IntrusionManager) != true)
+                {
+                    throw new InvalidOperationException("The recreated driver failed to initialize.");
+                }
             }
             catch (Exception e)
             {
                 m_logger.TraceError(e, "Failed to recreate the driver, enabling deletion on the intrusion unit.");
+                // The host gets no driver, so the one that failed is released here.
+                driver?.Dispose();
+                driver = null;
                 await RemoveDisableDeleteCapabilityFromUnit(unit);
             }
 
@@ -236,8 +254,8 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             {
                 // Settings can arrive from the RoleExtensionSettingsChanged event and from
                 // InitializeAsync. The lock keeps the two from changing the dictionary at the same
-                // time. CreateDriver and RecreateDriver change the same dictionary without taking
-                // this lock.
+                // time. CreateDriver and RecreateDriver take it too when they change the same
+                // dictionary.
                 lock (m_extensionLock)
                 {
                     // Ensure we always have the same drivers Id.

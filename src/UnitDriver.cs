@@ -239,8 +239,9 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             m_logger.TraceDebug("Asked to stop");
 
             // Cleared first so drivers created during shutdown are not told that their panel was
-            // discovered.
+            // discovered or that the unit is authenticated.
             m_existingPanelIdsOnGimp.Clear();
+            IsAuthenticated = false;
 
             ExecuteOnAllDrivers(d =>
             {
@@ -368,7 +369,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
         {
             // The client manager is kept. Only the discoverer and the authentication manager are
             // rebuilt, and the authentication manager is rebuilt only after all drivers have
-            // handled the loss.
+            // handled the loss, and only on a client manager; without one, Start builds it.
             IsAuthenticated = false;
 
             DisposePanelDiscoverer();
@@ -380,7 +381,8 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                     $"Failed to tell the driver the connection was lost. ({panelId})");
             });
 
-            InitializeAuthenticationManager();
+            if (m_gimpClientManager != null)
+                InitializeAuthenticationManager();
         }
 
         private void DisposeAuthenticationManager()

@@ -44,6 +44,11 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver.Tests
                 Assert.False(await host.Extension.IsUnitAlreadyEnrolledAsync(new List<Guid> { other.Guid }, TestHost.Enrollment()));
                 Assert.True(await host.Extension.IsUnitAlreadyEnrolledAsync(new List<Guid> { other.Guid, enrolled.Guid }, TestHost.Enrollment()));
 
+                // A unit the host no longer holds cannot be written, so initialization fails.
+                var orphan = await host.Extension.CreateDriver(TestHost.Enrollment());
+                Assert.False(await orphan.InitializeAsync(Guid.NewGuid(), host.Role));
+                Assert.Contains(await orphan.DiagnoseUnit(), item => item.Message == "The driver failed to initialize." && item.Result == UnitDiagnosticResult.Failure);
+
                 await host.EnrolAsync();
 
                 Assert.Equal(IPAddress.Loopback, host.Unit.IpAddress);
@@ -174,6 +179,12 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver.Tests
 
                 await host.WaitForDiagnostic("The connection was deleted and cannot be found on the Server.", UnitDiagnosticResult.Failure);
                 await host.WaitUntil(EntityState.Offline);
+
+                // A panel enrolled on the stopped unit is not told that it is signed in.
+                var enrollment = new EnrollmentXml { PanelId = "PANEL-2", AccessControlUnitSerialNumber = TestHost.Serial };
+                var driver = await host.Extension.CreateDriver(TestHost.Enrollment(enrollment.Serialize()));
+                Assert.True(await driver.InitializeAsync(host.Add(new IntrusionUnit { Name = "PANEL-2" }).Guid, host.Role));
+                Assert.DoesNotContain(await driver.DiagnoseUnit(), item => item.Message == "Authentication was successful.");
             }
         }
 

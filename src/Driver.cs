@@ -90,7 +90,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                     m_driverHelper?.Dispose();
 
                     (m_sdkWrapper as ScSdkWrapper)?.Dispose();
-                    ((IDisposable)m_logger)?.Dispose();
+                    m_logger?.Dispose();
                 }
             }
             finally

@@ -141,8 +141,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                     unitDriver = m_unitDriversByAcUnitSerial[enrollmentXml.AccessControlUnitSerialNumber];
                 }
 
-                var driver = await unitDriver.CreatePanelDriver(addUnitInfo);
-                return driver;
+                return await unitDriver.CreatePanelDriver(addUnitInfo);
             }
             catch (Exception e)
             {
@@ -241,11 +240,11 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
         }
 
         /// <see cref="IntrusionRoleExtension.TestUnitConnection"/>.
-        public override async Task<bool> TestUnitConnection(AddIntrusionUnitInfo addUnitInfo, CancellationToken ct)
+        public override Task<bool> TestUnitConnection(AddIntrusionUnitInfo addUnitInfo, CancellationToken ct)
         {
             // Every connection test passes without contacting the unit, and the cancellation token
             // is not used.
-            return await Task.FromResult(true);
+            return Task.FromResult(true);
         }
 
         private void ParseNewExtensionXml(ExtensionXml xmlObj)

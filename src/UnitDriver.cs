@@ -171,7 +171,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                     });
             }
 
-            return await Task.FromResult(m_drivers[panelId]);
+            return m_drivers[panelId];
         }
 
         public async Task<Driver> ReCreatePanelDriver(string panelId)
@@ -202,7 +202,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                     });
             }
 
-            return await Task.FromResult(m_drivers[panelId]);
+            return m_drivers[panelId];
         }
 
         public void Start()

@@ -105,7 +105,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver.Actions
                 m_outputManager.Tick -= OnOutputManagerTick;
                 m_outputManager.Dispose();
 
-                ((IDisposable)m_logger).Dispose();
+                m_logger.Dispose();
             }
 
             m_isDisposed = true;

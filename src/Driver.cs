@@ -163,7 +163,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
         {
             // The connection-lost diagnostic is added before the shared failure path runs.
             // OnDriverCoreInitializing clears it when a new core starts.
-            m_diagnosticsCache.AddDiagnostic("Connection", new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_CONNECTIONLOST, UnitDiagnosticResult.Failure));
+            m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Connection, new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_CONNECTIONLOST, UnitDiagnosticResult.Failure));
             return AuthenticationFailed();
         }
 
@@ -247,7 +247,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             }
             catch (Exception exception)
             {
-                m_diagnosticsCache.AddDiagnostic("Initialization", Properties.Resources.STE_DIAGNOSTIC_ERROR_INITIALIZATION, exception);
+                m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Initialization, Properties.Resources.STE_DIAGNOSTIC_ERROR_INITIALIZATION, exception);
                 m_logger.TraceError(exception, "Driver initialization failure");
                 return false;
             }
@@ -256,7 +256,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             // CheckIfDriverShouldBeStarted returns immediately while it is false.
             IsInitialized = true;
             CheckIfDriverShouldBeStarted();
-            m_diagnosticsCache.AddDiagnostic("Initialization", new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_SUCCESS_INITIALIZATION, UnitDiagnosticResult.Success));
+            m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Initialization, new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_SUCCESS_INITIALIZATION, UnitDiagnosticResult.Success));
             return true;
         }
 
@@ -312,7 +312,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             // This path does not check IsDisposed, unlike the other notifications. It leaves
             // PanelExistInGimp as it is but clears authentication, which is enough to keep the
             // core from starting.
-            m_diagnosticsCache.AddDiagnostic("AccessControlUnit", new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_ACUNITDELETED, UnitDiagnosticResult.Failure, Properties.Resources.STE_DIAGNOSTIC_DETAILS_CANDELETE));
+            m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.AccessControlUnit, new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_ACUNITDELETED, UnitDiagnosticResult.Failure, Properties.Resources.STE_DIAGNOSTIC_DETAILS_CANDELETE));
             IsAuthenticated = false;
             if (!IsInitialized)
             {
@@ -461,7 +461,7 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             }
             else
             {
-                m_diagnosticsCache.ClearContext("Server");
+                m_diagnosticsCache.ClearContext(DiagnosticContexts.Server);
             }
         }
 
@@ -501,26 +501,26 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
 
         private Task OnDriverCoreInitializing(object sender, EventArgs args)
         {
-            m_diagnosticsCache.ClearContext("Connection");
-            m_diagnosticsCache.AddWarningDiagnostic("Driver", Properties.Resources.STE_DIAGNOSTIC_SUCCESS_DRIVERSTARTING);
+            m_diagnosticsCache.ClearContext(DiagnosticContexts.Connection);
+            m_diagnosticsCache.AddWarningDiagnostic(DiagnosticContexts.Driver, Properties.Resources.STE_DIAGNOSTIC_SUCCESS_DRIVERSTARTING);
             return Task.CompletedTask;
         }
 
 
         private Task OnDriverCoreReady(object sender, EventArgs args)
         {
-            m_diagnosticsCache.AddDiagnostic("Driver", string.Format(Properties.Resources.STE_DIAGNOSTIC_SUCCESS_DRIVERCONNECTED, m_gimpClientManager.BaseUrl));
+            m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Driver, string.Format(Properties.Resources.STE_DIAGNOSTIC_SUCCESS_DRIVERCONNECTED, m_gimpClientManager.BaseUrl));
             return Task.CompletedTask;
         }
 
         private Task OnDriverCoreRestarting(object sender, DriverCoreRestartingEventArgs args)
         {
-            m_diagnosticsCache.AddDiagnostic("Driver", new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_DRIVERRESTARTING, UnitDiagnosticResult.Failure, args.Message));
+            m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Driver, new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_DRIVERRESTARTING, UnitDiagnosticResult.Failure, args.Message));
             // The "Server" failure is added only for restarts caused by the panel not running. It
             // stays until a non-Stopped running state arrives or the core is stopped.
             if (args.IsRestartingBecauseThePanelIsNotRunning)
             {
-                m_diagnosticsCache.AddDiagnostic("Server", new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_PANELNOTRUNNING, UnitDiagnosticResult.Failure));
+                m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Server, new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_PANELNOTRUNNING, UnitDiagnosticResult.Failure));
             }
 
             // A restart marks the unit Stopped. When the core comes back, the "Driver" diagnostic
@@ -546,12 +546,12 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
                 // connection is treated as deleted and the unit is made deletable again.
                 if (xmlObj.AccessControlUnits.Any(x => x.AccessControlUnitSerial.Equals(myUnitSerialNumber)))
                 {
-                    m_diagnosticsCache.ClearContext("Extension");
+                    m_diagnosticsCache.ClearContext(DiagnosticContexts.Extension);
                 }
                 else
                 {
                     await RemoveDisableDeleteCapabilityFromUnit();
-                    m_diagnosticsCache.AddDiagnostic("Extension", new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_CONNECTIONDELETED, UnitDiagnosticResult.Failure, Properties.Resources.STE_DIAGNOSTIC_DETAILS_CANDELETE));
+                    m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Extension, new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_CONNECTIONDELETED, UnitDiagnosticResult.Failure, Properties.Resources.STE_DIAGNOSTIC_DETAILS_CANDELETE));
                 }
 
                 var gracePeriodConfigurationXml = xmlObj.GracePeriodConfiguration;
@@ -624,10 +624,10 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             // The diagnostic and running-state update happen outside the lock because
             // TryToSetRunningStateOfUnit awaits. With m_driverCore already null, that call forces
             // Stopped.
-            m_diagnosticsCache.AddDiagnostic("Driver", new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_DRIVERSTOPPED, UnitDiagnosticResult.Failure));
+            m_diagnosticsCache.AddDiagnostic(DiagnosticContexts.Driver, new IntrusionUnitDiagnosticItem(Properties.Resources.STE_DIAGNOSTIC_ERROR_DRIVERSTOPPED, UnitDiagnosticResult.Failure));
             // The "Server" context is cleared here because a not-running report only applies while
             // a core exists.
-            m_diagnosticsCache.ClearContext("Server");
+            m_diagnosticsCache.ClearContext(DiagnosticContexts.Server);
             return TryToSetRunningStateOfUnit(RunningState.Stopped);
         }
 

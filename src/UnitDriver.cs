@@ -230,9 +230,9 @@ namespace Lantedor.IntrusionExtensions.ICT.Driver
             // remaining drivers are only logged here and are not stopped again.
             if (m_gimpClientManager == null)
             {
-                var uniquedIntrusionUnitGuids = m_drivers.Values.Select(x => x.IntrusionUnit).ToList();
-                var message = $"\n  {string.Join("\n  ", uniquedIntrusionUnitGuids)}";
-                m_logger.TraceDebug($"Is already stopped but still has {uniquedIntrusionUnitGuids.Count} units:{message}\n");
+                var intrusionUnitGuids = m_drivers.Values.Select(x => x.IntrusionUnit).ToList();
+                var message = $"\n  {string.Join("\n  ", intrusionUnitGuids)}";
+                m_logger.TraceDebug($"Is already stopped but still has {intrusionUnitGuids.Count} units:{message}\n");
                 return;
             }
 
